@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 
 namespace MinoTia.EIS.DTOGenericService
 {
@@ -13,7 +14,7 @@ namespace MinoTia.EIS.DTOGenericService
             { "STATUS_CODE", "STATUS_CODE_SYSTEM", "STATUS_CODE_SYSTEM_NAME", "STATUS_DISPLAY_NAME" };
 
         public static readonly string[] DefinitionColumns =
-            { "IDENTIFIER", "NAME", "DESCRIPTION", "STATUS_CODE", "STATUS_CODE_SYSTEM", "STATUS_CODE_SYSTEM_NAME", "STATUS_DISPLAY_NAME" };
+            new string[] { "IDENTIFIER", "NAME", "DESCRIPTION" }.Concat(StatusColumns).ToArray();
 
         protected EisDataTable(string tableName, params string[] columnNames) : base(tableName)
         {
