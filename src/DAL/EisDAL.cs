@@ -120,14 +120,8 @@ namespace MinoTia.EIS.DAL
             for (int i = 0; i < values.Length; i++)
             {
                 placeholders[i] = "$" + (i + 1);
-                object value = values[i];
-                // The functions take timestamptz, which Npgsql sends for a UTC DateTime only.
-                if (value is DateTime)
-                {
-                    value = ((DateTime)value).ToUniversalTime();
-                }
                 NpgsqlParameter parameter = new NpgsqlParameter();
-                parameter.Value = value ?? DBNull.Value;
+                parameter.Value = values[i] ?? DBNull.Value;
                 command.Parameters.Add(parameter);
             }
             command.CommandText = statement + "\"" + function + "\"(" + String.Join(", ", placeholders) + ")";

@@ -48,7 +48,7 @@ namespace MinoTia.EIS.DTOGenericService
             {
                 Columns.Add("TRAIT_VALUE_REAL", typeof(float));
                 Columns.Add("TRAIT_VALUE_INTEGER", typeof(int));
-                Columns.Add("TRAIT_VALUE_DATETIME", typeof(DateTime));
+                Columns.Add("TRAIT_VALUE_DATETIME", typeof(DateTime)).DateTimeMode = DataSetDateTime.Utc;
                 Columns.Add("TRAIT_VALUE_BYTE", typeof(byte[]));
             }
 

@@ -20,7 +20,7 @@ namespace MinoTia.EIS.DTOGenericService.EntityManagement
         {
             public PARAMETERSDataTable() : base("PARAMETERS", "ENTITY_IDENTIFIER", "DOMAIN_IDENTIFIER", "ENTITY_TYPE_IDENTIFIER", "STATUS_CODE")
             {
-                Columns.Add("OCCURING_TIME", typeof(DateTime));
+                Columns.Add("OCCURING_TIME", typeof(DateTime)).DateTimeMode = DataSetDateTime.Utc;
                 AddColumns("TRANSACTION_ID");
             }
 
