@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Reflection;
 using MinoTia.EIS.Cache;
 using MinoTia.EIS.DAL;
@@ -392,15 +393,15 @@ namespace MinoTia.EIS.ServiceGenericImplementation
                 }
 
                 DTOEntityMergeParam dtoParams = new DTOEntityMergeParam();
-                // The operation is "MERGE" with the flag set to true. UndoMergeEntities sends
-                // "UNDOMERGE" with false and UnMergeEntities sends "UNMERGE" with true, all
-                // through the same parameter table.
+                // The operation is "MERGE" with the caller's InactivateRequest flag.
+                // UndoMergeEntities sends "UNDOMERGE" with false and UnMergeEntities sends
+                // "UNMERGE" with true, all through the same parameter table.
                 dtoParams.PARAMETERS.AddPARAMETERSRow(targetEntityIdentifier,
                                                  deprecatedEntityIdentifier,
                                                  domainIdentifier,
                                                  entityTypeIdentifier,
                                                  "MERGE",
-                                                true);
+                                                InactivateRequest);
                 try
                 {
                     EisDAL.GetData<DTOEntityMerge, DTOEntityMergeParam>(dtoParams);
@@ -1086,17 +1087,17 @@ namespace MinoTia.EIS.ServiceGenericImplementation
                     case "REAL":
                         REAL valueRL = (REAL)pair.TraitValue;
                         if (valueRL != null && valueRL.value != null)
-                            drTraitValue.TRAIT_VALUE_REAL = float.Parse(valueRL.value);
+                            drTraitValue.TRAIT_VALUE_REAL = float.Parse(valueRL.value, CultureInfo.InvariantCulture);
                         break;
                     case "INT":
                         INT valueIN = (INT)pair.TraitValue;
                         if (valueIN != null && valueIN.value != null)
-                            drTraitValue.TRAIT_VALUE_INTEGER = Int32.Parse(valueIN.value);
+                            drTraitValue.TRAIT_VALUE_INTEGER = Int32.Parse(valueIN.value, CultureInfo.InvariantCulture);
                         break;
                     case "TS":
                         TS valueTS = (TS)pair.TraitValue;
                         if (valueTS != null && valueTS.value != null)
-                            drTraitValue.TRAIT_VALUE_DATETIME = DateTime.Parse(valueTS.value).ToUniversalTime();
+                            drTraitValue.TRAIT_VALUE_DATETIME = DateTime.Parse(valueTS.value, CultureInfo.InvariantCulture).ToUniversalTime();
                         break;
                     case "BYTE":
                         ByteValue value = (ByteValue)pair.TraitValue;

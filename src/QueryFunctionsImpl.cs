@@ -282,10 +282,10 @@ namespace MinoTia.EIS.ServiceGenericImplementation
                         // Assignments are read from ENTITY_TYPE_ON_DOMAIN and then resolved to
                         // ENTITY_TYPE; an assignment whose type row is absent is dropped from the
                         // result.
-                        DataRow[] entityTypeOnDomainRows = DTOCache.EntityTypeDS.ENTITY_TYPE_ON_DOMAIN.Select("DOMAIN_IDENTIFIER = '" + domainRow.IDENTIFIER + "'");
+                        DataRow[] entityTypeOnDomainRows = DTOCache.EntityTypeDS.ENTITY_TYPE_ON_DOMAIN.Select("DOMAIN_IDENTIFIER = '" + EscapeFilterValue(domainRow.IDENTIFIER) + "'");
                         foreach (DataRow rowETOD in entityTypeOnDomainRows)
                         {
-                            DataRow[] entityTypeRows = DTOCache.EntityTypeDS.ENTITY_TYPE.Select("IDENTIFIER = '" + ((DTOEntityType.ENTITY_TYPE_ON_DOMAINRow)rowETOD).ENTITY_TYPE_IDENTIFIER + "'");
+                            DataRow[] entityTypeRows = DTOCache.EntityTypeDS.ENTITY_TYPE.Select("IDENTIFIER = '" + EscapeFilterValue(((DTOEntityType.ENTITY_TYPE_ON_DOMAINRow)rowETOD).ENTITY_TYPE_IDENTIFIER) + "'");
                             if (entityTypeRows.Length > 0)
                             {
                                 AssociatedEntityType ae = new AssociatedEntityType();
@@ -295,7 +295,7 @@ namespace MinoTia.EIS.ServiceGenericImplementation
                                 ae.EntityTypeIdentifier = entityTypeRow.IDENTIFIER;
                                 ae.EntityTypeName = entityTypeRow.NAME;
 
-                                DataRow[] entityTypeClassifierRows = DTOCache.EntityTypeClassifierDS.ENTITY_TYPE_CLASSIFIER.Select("IDENTIFIER = '" + entityTypeRow.ENTITY_TYPE_CLASSIFIER_IDENTIFIER + "'");
+                                DataRow[] entityTypeClassifierRows = DTOCache.EntityTypeClassifierDS.ENTITY_TYPE_CLASSIFIER.Select("IDENTIFIER = '" + EscapeFilterValue(entityTypeRow.ENTITY_TYPE_CLASSIFIER_IDENTIFIER) + "'");
                                 // When the classifier row is absent the type is still listed, with
                                 // its classifier fields left unset.
                                 if (entityTypeClassifierRows.Length > 0)
@@ -343,7 +343,7 @@ namespace MinoTia.EIS.ServiceGenericImplementation
 
                         // Each type row here already carries its domain, so one filter per domain
                         // replaces the two-step lookup of the cache path.
-                        DataRow[] entityTypeRows = dtoGetSupportedDomains.ENTITY_TYPE.Select("DOMAIN_IDENTIFIER = '" + domainRow.IDENTIFIER + "'");
+                        DataRow[] entityTypeRows = dtoGetSupportedDomains.ENTITY_TYPE.Select("DOMAIN_IDENTIFIER = '" + EscapeFilterValue(domainRow.IDENTIFIER) + "'");
                         foreach (DataRow rowET in entityTypeRows)
                         {
                             MinoTia.EIS.DTOGenericService.QueryFunctions.DTOGetSupportedDomains.ENTITY_TYPERow entityTypeRow = (MinoTia.EIS.DTOGenericService.QueryFunctions.DTOGetSupportedDomains.ENTITY_TYPERow)rowET;
@@ -579,7 +579,7 @@ namespace MinoTia.EIS.ServiceGenericImplementation
                 sec.Status.codeSystemName = etcRow.STATUS_CODE_SYSTEM_NAME;
                 sec.Status.displayName = etcRow.STATUS_DISPLAY_NAME;
 
-                DataRow[] etRs = DTOCache.EntityTypeDS.ENTITY_TYPE.Select("ENTITY_TYPE_CLASSIFIER_IDENTIFIER = '" + etcRow.IDENTIFIER + "'");
+                DataRow[] etRs = DTOCache.EntityTypeDS.ENTITY_TYPE.Select("ENTITY_TYPE_CLASSIFIER_IDENTIFIER = '" + EscapeFilterValue(etcRow.IDENTIFIER) + "'");
                 foreach (DataRow etR in etRs)
                 {
                     SupportedEntityType set = new SupportedEntityType();
@@ -593,10 +593,10 @@ namespace MinoTia.EIS.ServiceGenericImplementation
                     set.Status.codeSystemName = etRow.STATUS_CODE_SYSTEM_NAME;
                     set.Status.displayName = etRow.STATUS_DISPLAY_NAME;
 
-                    DataRow[] domainRs = DTOCache.EntityTypeDS.ENTITY_TYPE_ON_DOMAIN.Select("ENTITY_TYPE_IDENTIFIER = '" + etRow.IDENTIFIER + "'");
+                    DataRow[] domainRs = DTOCache.EntityTypeDS.ENTITY_TYPE_ON_DOMAIN.Select("ENTITY_TYPE_IDENTIFIER = '" + EscapeFilterValue(etRow.IDENTIFIER) + "'");
                     foreach (DataRow domainR in domainRs)
                     {
-                        DataRow[] ers = DTOCache.DomainDS.DOMAIN.Select("IDENTIFIER = '" + ((DTOEntityType.ENTITY_TYPE_ON_DOMAINRow)domainR).DOMAIN_IDENTIFIER + "'");
+                        DataRow[] ers = DTOCache.DomainDS.DOMAIN.Select("IDENTIFIER = '" + EscapeFilterValue(((DTOEntityType.ENTITY_TYPE_ON_DOMAINRow)domainR).DOMAIN_IDENTIFIER) + "'");
                         // Assignments pointing at a domain absent from the cache are left out of
                         // AssociatedDomains.
                         if (ers.Length > 0)
@@ -643,14 +643,14 @@ namespace MinoTia.EIS.ServiceGenericImplementation
                 st.trait.DataType.codeSystemName = traitRow.DATA_TYPE_CODE_SYSTEM_NAME;
                 st.trait.DataType.displayName = traitRow.DATA_TYPE_DISPLAY_NAME;
 
-                DataRow[] taRs = DTOCache.TraitAssignmentDS.TRAIT_ASSIGNMENT.Select("TRAIT_IDENTIFIER = '" + traitRow.IDENTIFIER + "'");
+                DataRow[] taRs = DTOCache.TraitAssignmentDS.TRAIT_ASSIGNMENT.Select("TRAIT_IDENTIFIER = '" + EscapeFilterValue(traitRow.IDENTIFIER) + "'");
                 foreach (DataRow taR in taRs)
                 {
                     AssignedEntityTypeAndDomain aetd = new AssignedEntityTypeAndDomain();
                     // The type identifier is set even when the type row is missing; only the name
                     // then stays unset.
                     aetd.EntityTypeIdentifier = ((DTOTraitAssignment.TRAIT_ASSIGNMENTRow)taR).ENTITY_TYPE_IDENTIFIER;
-                    DataRow[] etRs = DTOCache.EntityTypeDS.ENTITY_TYPE.Select("IDENTIFIER = '" + ((DTOTraitAssignment.TRAIT_ASSIGNMENTRow)taR).ENTITY_TYPE_IDENTIFIER + "'");
+                    DataRow[] etRs = DTOCache.EntityTypeDS.ENTITY_TYPE.Select("IDENTIFIER = '" + EscapeFilterValue(((DTOTraitAssignment.TRAIT_ASSIGNMENTRow)taR).ENTITY_TYPE_IDENTIFIER) + "'");
                     if (etRs.Length > 0)
                     {
                         // The cast to string throws if NAME holds DBNull.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ServiceModel;
 using MinoTia.EIS.Cache;
 using MinoTia.EIS.FaultContracts;
@@ -40,6 +41,31 @@ namespace MinoTia.EIS.Tests
             Assert.Equal(42, Value("INTEGER", id, integer));
             Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), Value("DATETIME", id, time));
             Assert.Equal(new byte[] { 1, 2, 3 }, Value("BYTE", id, bytes));
+        }
+
+        [Theory]
+        [InlineData("de-DE")]
+        [InlineData("fa-IR")]
+        public void TraitValuesAreReadAlikeUnderAnyServerCulture(string culture)
+        {
+            string real = Assigned("REAL");
+            string integer = Assigned("INT");
+            string time = Assigned("TS");
+            CultureInfo serverCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                string id = Create(Pair(name, new ST { text = "Ada" }), Pair(real, new REAL { value = "1.5" }), Pair(integer, new INT { value = "-7" }),
+                                   Pair(time, new TS { value = "2020-01-02" }));
+
+                Assert.Equal(1.5f, Value("REAL", id, real));
+                Assert.Equal(-7, Value("INTEGER", id, integer));
+                Assert.Equal(new DateTime(2020, 1, 2).ToUniversalTime(), Value("DATETIME", id, time));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = serverCulture;
+            }
         }
 
         [Fact]
@@ -94,6 +120,17 @@ namespace MinoTia.EIS.Tests
             Assert.Equal(deprecated, entities.UnMergeEntities(domain, type, deprecated, target));
             Assert.Equal("terminated", Status(deprecated));
             Assert.Equal(0L, Links(target, "MERGE"));
+        }
+
+        [Fact]
+        public void MergeWithoutInactivationLeavesTheDeprecatedEntityActive()
+        {
+            string target = Create(Pair(name, new ST { text = "Ada" }));
+            string deprecated = Create(Pair(name, new ST { text = "Ada L." }));
+
+            entities.MergeEntities(domain, type, target, deprecated, false);
+            Assert.Equal("active", Status(deprecated));
+            Assert.Equal(1L, Links(target, "MERGE"));
         }
 
         [Fact]
